@@ -1,0 +1,21 @@
+using Nancy;
+using Nancy.Diagnostics;
+using SpermAnalyzerApp.Helpers;
+using Nancy.Security;
+using Nancy.Responses;
+
+namespace SpermAnalyzerApp.Modules
+{
+    public class IndexModule : BaseModule
+    {
+        public IndexModule()
+            : base()
+        {
+            this.RequiresAuthentication();
+            Get["/"] = parameters =>
+            {
+                return View["index"];
+            };
+        }
+    }
+}
