@@ -90,7 +90,7 @@ namespace SpermAnalyzerApp {
 
                 Setting.Instance.Initialize(new Setting
                 {
-                    DataPath = "e:\\HUMAN.DBS",
+                    DataPath = ConfigurationManager.AppSettings["DataPath"] ?? "e:\\HUMAN.DBS",
                     DataIndexKey = "SERIAL_NUMBER",
                     DataMappingKeys = new Dictionary<string, Type>
                     {   

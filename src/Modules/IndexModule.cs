@@ -1,6 +1,5 @@
 using Nancy;
 using Nancy.Diagnostics;
-using SpermAnalyzerApp.Helpers;
 using Nancy.Security;
 using Nancy.Responses;
 

@@ -1,11 +1,9 @@
 using Nancy;
+using Nancy.ModelBinding;
+using Nancy.Security;
 using ServiceStack;
 using ServiceStack.OrmLite;
-using SpermAnalyzerApp.Configs;
-using SpermAnalyzerApp.Dtos;
-using SpermAnalyzerApp.Entities;
 using SpermAnalyzerApp.Models;
-using SpermAnalyzerApp.Services;
 using System;
 using System.Data;
 using System.Linq;
