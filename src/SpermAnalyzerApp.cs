@@ -251,33 +251,30 @@ namespace SpermAnalyzerApp
                     while (!streamReader.EndOfStream)
                     {
                         var line = streamReader.ReadLine();
-                        // Parsing through UInt64 and back strips leading zeros, so "007" compares
-                        // as "7". A first field that is not a non-negative integer throws here.
-                        var recordIndex = Convert.ToUInt64(getRecordIndexValue(line)).ToString();
+                        // Record numbers compare as numbers, so "007" is 7 and "9" comes before
+                        // "10". A first field that is not a non-negative integer throws here.
+                        var recordIndex = Convert.ToUInt64(getRecordIndexValue(line));
 
                         // Only the first line whose index is at or above the stored last index is
-                        // kept; earlier lines were imported already. The comparison is ordinal on
-                        // strings, so "9" sorts after "10". When no last index is stored, the very
-                        // first data line is taken.
-                        if (string.IsNullOrEmpty(_setting.DataIndexLastValue) || recordIndex.CompareTo(_setting.DataIndexLastValue) >= 0)
+                        // kept; earlier lines were imported already. When no last index is stored,
+                        // the very first data line is taken.
+                        if (string.IsNullOrEmpty(_setting.DataIndexLastValue) || recordIndex >= Convert.ToUInt64(_setting.DataIndexLastValue))
                         {
                             record = line;
                             break;
                         }
                     }
 
-                    // Returns when the found line is the last one in the file; the loop below only
-                    // runs while more lines remain, so a single trailing record is not imported
-                    // until another line is appended.
-                    if (streamReader.EndOfStream || string.IsNullOrEmpty(record))
+                    // Returns when no line is at or above the stored last index.
+                    if (string.IsNullOrEmpty(record))
                         return;
 
                     // 当前文档中最新的未读记录
                     List<Dictionary<string, dynamic>> collection = new List<Dictionary<string, dynamic>>();
                     
                     // Each pass maps the line read on the previous pass and then reads the next,
-                    // so the final line of the file is read but never added to the collection.
-                    while (!streamReader.EndOfStream)
+                    // until the final line of the file has been added to the collection.
+                    while (record != null)
                     {
                         var diagnosticData = new Dictionary<string, dynamic>();
                         var valueList = SpiltRecord(record);

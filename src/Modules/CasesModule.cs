@@ -36,6 +36,12 @@ namespace SpermAnalyzerApp.Modules
 
             Get["/{id}"] = parameters =>
             {
+                int id = (int)parameters.id;
+                using (var db = Config.OpenDbConnection())
+                {
+                    parameters.Case = db.SingleById<Case>(id);
+                }
+
                 return View["report", parameters];
             };
 

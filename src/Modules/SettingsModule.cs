@@ -36,6 +36,7 @@ namespace SpermAnalyzerApp.Modules
 
                     result = db.Update(settings);
                 }
+                Collector.Instance.Update();
 
                 // Update returns the affected row count; zero means no row was written and the
                 // failure message is sent.

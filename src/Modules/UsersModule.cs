@@ -16,7 +16,7 @@ namespace SpermAnalyzerApp.Modules
             new RouteDescription("GET", "/users", null),
             new RouteDescription("GET", "/users/{id}", null),
             new RouteDescription("GET", "/users/new", null),
-            new RouteDescription("Post", "/users", null)
+            new RouteDescription("POST", "/users", null)
         };
 
         public UsersModule() : base("users")
@@ -58,7 +58,7 @@ namespace SpermAnalyzerApp.Modules
                 }
 
                 if (parameters.User == null) return HttpStatusCode.NotFound;
-                return View["show"];
+                return View["show", parameters];
             };
 
             Get["/new"] = parameters => {
