@@ -87,11 +87,14 @@ namespace Nancy
         {
             get
             {
-                var views = Path.Combine(AppContext.BaseDirectory, "Views");
-                var file = Path.Combine(views, module.ModulePath.Trim('/'), name + ".html");
-                if (!File.Exists(file))
-                    file = Path.Combine(views, name + ".html");
-                var template = templates.GetOrAdd(file, f => Handlebars.Compile(File.ReadAllText(f)));
+                var template = templates.GetOrAdd(module.ModulePath.Trim('/') + "/" + name, key =>
+                {
+                    var views = Path.Combine(AppContext.BaseDirectory, "Views");
+                    var file = Path.Combine(views, key + ".html");
+                    if (!File.Exists(file))
+                        file = Path.Combine(views, name + ".html");
+                    return Handlebars.Compile(File.ReadAllText(file));
+                });
                 return template(model is DynamicDictionary values ? new Dictionary<string, object>(values) : model);
             }
         }
