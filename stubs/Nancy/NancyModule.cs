@@ -87,7 +87,7 @@ namespace Nancy
         {
             get
             {
-                var template = templates.GetOrAdd(module.ModulePath.Trim('/') + "/" + name, key =>
+                var template = templates.GetOrAdd(Path.Combine(module.ModulePath.Trim('/'), name), key =>
                 {
                     var views = Path.Combine(AppContext.BaseDirectory, "Views");
                     var file = Path.Combine(views, key + ".html");
