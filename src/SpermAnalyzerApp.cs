@@ -154,9 +154,16 @@ namespace SpermAnalyzerApp {
                     db.Insert(new User
                     {
                         Username = "admin",
-                        Password = "123456",
+                        Password = UserMapper.HashPassword("123456"),
                         IsSuper = true,
                     });
+                }
+
+                // Passwords stored in plain text by earlier versions are hashed once.
+                foreach (var user in db.Select<User>().Where(x => x.Password != null && !UserMapper.IsHashed(x.Password)))
+                {
+                    user.Password = UserMapper.HashPassword(user.Password);
+                    db.Update(user);
                 }
             }
         }

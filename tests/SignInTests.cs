@@ -14,6 +14,7 @@ namespace SpermAnalyzerApp.Tests
             using var app = new App();
             Assert.True(File.Exists(Path.Combine(app.Dir, "SpermAnalyzer.sqlite")));
             Assert.True(Directory.Exists(Path.Combine(app.Dir, "data")));
+            Assert.DoesNotContain("123456", File.ReadAllText(Path.Combine(app.Dir, "SpermAnalyzer.sqlite")));
 
             var response = await app.SignIn();
             Assert.Equal(HttpStatusCode.SeeOther, response.StatusCode);

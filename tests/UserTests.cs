@@ -20,8 +20,10 @@ namespace SpermAnalyzerApp.Tests
 
             Assert.Equal("/", (await app.SignIn("li", "pw")).Headers.Location.ToString());
             Assert.Contains("value=\"Li\"", await app.Get("/users/profile"));
-            await app.Post("/users/2", "_method", "PUT", "Cname", "LiNew");
+            await app.Post("/users/2", "_method", "PUT", "Cname", "LiNew", "Password", "pw2");
             Assert.Contains("value=\"LiNew\"", await app.Get("/users/profile"));
+            await app.Http.GetAsync("/logout");
+            Assert.Equal("/", (await app.SignIn("li", "pw2")).Headers.Location.ToString());
 
             foreach (var path in new[] { "/users", "/users/1", "/users/1/edit", "/options", "/settings" })
                 Assert.Equal(HttpStatusCode.Forbidden, (await app.Http.GetAsync(path)).StatusCode);

@@ -88,6 +88,7 @@ namespace SpermAnalyzerApp.Modules
                 using (var db = Config.OpenDbConnection()) {
                     var user = new User();
                     this.BindTo(user, Blacklist);
+                    user.Password = UserMapper.HashPassword(user.Password);
                     result = db.Insert(user);
                 }
                 if (result > 0) {
@@ -108,6 +109,9 @@ namespace SpermAnalyzerApp.Modules
                     user = db.SingleById<User>(id);
                     if (user != null && (Context.CurrentUser.HasAnyClaim(new[] { "Admin" }) || user.Username == Context.CurrentUser.UserName)) {
                         this.BindTo(user, Blacklist);
+                        // An empty password field keeps the stored one.
+                        if (!string.IsNullOrEmpty((string)Request.Form.Password))
+                            user.Password = UserMapper.HashPassword(user.Password);
                         result = db.Update(user);
                     }
                 }
