@@ -16,6 +16,7 @@ namespace SpermAnalyzerApp.Tests
             var created = await app.Post("/users", "Username", "li", "Password", "pw", "Cname", "Li");
             Assert.Contains("\"succeed\":true", await created.Content.ReadAsStringAsync());
             Assert.Contains("姓名：Li", await app.Get("/users/2"));
+            Assert.Equal(HttpStatusCode.NotFound, (await app.Post("/users/9", "_method", "DELETE")).StatusCode);
             await app.Http.GetAsync("/logout");
 
             Assert.Equal("/", (await app.SignIn("li", "pw")).Headers.Location.ToString());

@@ -64,6 +64,7 @@ namespace SpermAnalyzerApp.Modules
                 using (var db = Config.OpenDbConnection())
                 {
                     var c = db.SingleById<Case>(id);
+                    if (c == null) return HttpStatusCode.NotFound;
                     // Binds form fields onto the loaded record, skipping Blacklist, so fields
                     // absent from the form keep their stored values.
                     this.BindTo(c, Blacklist);

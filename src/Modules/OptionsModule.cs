@@ -75,6 +75,7 @@ namespace SpermAnalyzerApp.Modules
                 using (IDbConnection db = Config.OpenDbConnection())
                 {
                     Option option = db.SingleById<Option>(id);
+                    if (option == null) return HttpStatusCode.NotFound;
                     // Weight is kept within 0..10000 by these handlers; at the cap the row is
                     // still written back unchanged, and the empty text reply gives no sign whether
                     // it moved.
@@ -93,6 +94,7 @@ namespace SpermAnalyzerApp.Modules
                 using (IDbConnection db = Config.OpenDbConnection())
                 {
                     Option option = db.SingleById<Option>(id);
+                    if (option == null) return HttpStatusCode.NotFound;
                     // Weight never drops below zero through this route.
                     if (option.FieldWeight > 0)
                     {

@@ -135,6 +135,7 @@ namespace SpermAnalyzerApp.Modules
                 int result = 0;
                 using (var db = Config.OpenDbConnection()) {
 					var user = db.SingleById<User>(id);
+					if (user == null) return HttpStatusCode.NotFound;
 					if (user.Username != Context.CurrentUser.UserName) {
 						if (!Context.CurrentUser.HasAnyClaim(new[] { "Admin" }))
 							return HttpStatusCode.Forbidden;
