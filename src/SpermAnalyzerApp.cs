@@ -457,8 +457,8 @@ namespace SpermAnalyzerApp
                 try 
                 {
                     // The import runs on a worker thread, so its exceptions land in the returned
-                    // task and are not caught by this try block.
-                    CollectRecordAsync(path);
+                    // task and are written to the error output there, not caught by this try block.
+                    CollectRecordAsync(path).ContinueWith(t => Console.Error.WriteLine(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
                 }
                 catch
                 {

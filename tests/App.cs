@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -21,6 +22,8 @@ namespace SpermAnalyzerApp.Tests
         static readonly string Analyzer = Path.Combine(Build[..Build.IndexOf("/src/bin/")], "stubs", "analyzer.sh");
         public readonly string Dir = Directory.CreateTempSubdirectory().FullName;
         public readonly HttpClient Http;
+        /// <summary>What the program has written to its error output.</summary>
+        public readonly StringBuilder Errors = new StringBuilder();
         readonly Process process;
 
         /// <summary>Records 1 to <paramref name="records"/> are in the data file at start.</summary>
@@ -36,7 +39,10 @@ namespace SpermAnalyzerApp.Tests
             {
                 WorkingDirectory = Dir,
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
             });
+            process.ErrorDataReceived += (_, e) => { lock (Errors) Errors.AppendLine(e.Data); };
+            process.BeginErrorReadLine();
             process.StandardOutput.ReadLine();
             Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(url) };
         }

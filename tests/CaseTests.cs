@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -26,6 +27,14 @@ namespace SpermAnalyzerApp.Tests
             Assert.Contains("Synced", list);
             Assert.DoesNotContain("Watched", list);
             Assert.Equal(2, Rows(list));
+        }
+
+        [Fact]
+        public void AFailedImportIsReported()
+        {
+            using var app = new App(records: 1);
+            File.AppendAllText(app.DataFile, "2\t05/03/2021\t10:00:00\tR2\tCutShort\n");
+            Assert.True(App.Eventually(() => app.Errors.ToString().Contains("Exception"), 10));
         }
 
         [Fact]
