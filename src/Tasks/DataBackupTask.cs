@@ -57,8 +57,8 @@ namespace SpermAnalyzerApp.Tasks
                     {
                         srData.ReadLine();
                     }
-                    // Bytes are read as UTF-8 but written in the system default encoding.
-                    byte[] dataByte = Encoding.Default.GetBytes(srData.ReadToEnd());
+                    // Read and written as UTF-8, the data file's encoding.
+                    byte[] dataByte = Encoding.UTF8.GetBytes(srData.ReadToEnd());
                     fsBackup.Write(dataByte, 0, dataByte.Length);
 
                     // Data file must be empty after backup to avoid repeated data backup
