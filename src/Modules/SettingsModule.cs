@@ -29,12 +29,14 @@ namespace SpermAnalyzerApp.Modules
             {
                 Int64 result = 0;
                 using (var db = Config.OpenDbConnection()) {
-                    var settings = Setting.Instance;
-                    // Binds the request fields straight onto the shared Setting.Instance, so later
-                    // reads see the new values even if the database update fails.
+                    var settings = new Setting().PopulateWith(Setting.Instance);
+                    // Binds the request fields onto a copy; the shared Setting.Instance takes the new
+                    // values only once the database update has written them.
                     this.BindTo(settings);
 
                     result = db.Update(settings);
+                    if (result > 0)
+                        Setting.Instance.PopulateWith(settings);
                 }
                 Collector.Instance.Update();
 
