@@ -284,7 +284,7 @@ namespace SpermAnalyzerApp
                     while (record != null)
                     {
                         var diagnosticData = new Dictionary<string, dynamic>();
-                        var valueList = SpiltRecord(record);
+                        var valueList = SplitRecord(record);
 
                         Setting.DataMapping.ForEach((dataField, dataPos) => 
                         {
@@ -346,7 +346,7 @@ namespace SpermAnalyzerApp
             return line.Substring(0, line.IndexOf(Convert.ToChar(0x09)));
         }
 
-        string[] SpiltRecord(string line)
+        string[] SplitRecord(string line)
         {
             return line.Split(Convert.ToChar(0x09));
         }
@@ -374,7 +374,7 @@ namespace SpermAnalyzerApp
                 }
             }
 
-            var fields = SpiltRecord(firstLine);
+            var fields = SplitRecord(firstLine);
 
             //映射关系表
             var dataMappingKeys = SpermAnalyzerApp.Models.Setting.Instance.DataMappingKeys;
