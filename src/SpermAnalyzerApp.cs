@@ -253,7 +253,6 @@ namespace SpermAnalyzerApp
 
                     // 跳过已经读过的记录
                     string record = null;
-                    var length = fs.Length;
 
                     while (!streamReader.EndOfStream)
                     {

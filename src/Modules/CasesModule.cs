@@ -50,8 +50,7 @@ namespace SpermAnalyzerApp.Modules
                 int id = (int)parameters.id;
                 using (var db = Config.OpenDbConnection())
                 {
-                    var c = db.SingleById<Case>(id);
-                    parameters.Case = c;
+                    parameters.Case = db.SingleById<Case>(id);
                 }
 
                 return View["edit", parameters];
